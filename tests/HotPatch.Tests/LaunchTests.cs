@@ -70,7 +70,9 @@ namespace HotPatch.Tests
             Assert.Equal(0f, progress.First());
             Assert.Equal(1f, progress.Last());
 
+            var loaded = HotPatchService.LoadedAssembly;
             await resources.LoadAsync(null, default);
+            Assert.Same(loaded, HotPatchService.LoadedAssembly);
             Assert.False(resources.RequiresRestart);
 
             var requests = cdn.Requests.Count;
