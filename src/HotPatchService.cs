@@ -23,9 +23,11 @@ namespace HotPatch
             var settings = AppSettings.Load();
             var cacheDirectory = Path.Combine(Application.persistentDataPath, "HotPatch");
             var platform = Application.platform.ToString();
+            var bundled = HotPatchResourceStore.StreamingManifestUri();
+            var sceneName = AppSettings.RequireGameSceneName();
             var local = settings.localTest
-                ? await HotPatchResourceStore.LoadBundledAsync(HotPatchResourceStore.StreamingManifestUri(), cacheDirectory, settings.assemblyName, platform, progress, ct, AppSettings.RequireGameSceneName())
-                : await HotPatchResourceStore.SynchronizeAsync(HotPatchResourceStore.StreamingManifestUri(), HotPatchResourceStore.RemoteManifestUri(settings.downloadUrl), cacheDirectory, settings.assemblyName, platform, progress, ct, AppSettings.RequireGameSceneName());
+                ? await HotPatchResourceStore.LoadBundledAsync(bundled, cacheDirectory, settings.assemblyName, platform, progress, ct, sceneName)
+                : await HotPatchResourceStore.SynchronizeAsync(bundled, HotPatchResourceStore.RemoteManifestUri(settings.downloadUrl), cacheDirectory, settings.assemblyName, platform, progress, ct, sceneName);
             var manifest = local.Manifest;
             if (LoadedAssembly != null)
             {

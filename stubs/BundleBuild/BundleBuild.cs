@@ -65,10 +65,11 @@ namespace HotPatch
                     using var stream = entry.Open();
                     stream.Write(asset.Value);
                 }
-            var resource = Record(name, kind, zip.ToArray());
+            var bytes = zip.ToArray();
+            var resource = Record(name, kind, bytes);
             var path = Path.Combine(folder, resource.RelativePath);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllBytes(path, zip.ToArray());
+            File.WriteAllBytes(path, bytes);
             return resource;
         }
 
