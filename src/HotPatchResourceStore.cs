@@ -60,8 +60,8 @@ namespace HotPatch
             var elapsed = Stopwatch.StartNew();
             HotPatchLog.Info($"sync_start assembly={assemblyName} platform={platform} bundled={HotPatchLog.SafeUrl(bundledManifestUri)} remote={HotPatchLog.SafeUrl(remoteManifestUri)}");
             progress?.Invoke(new HotPatchProgress("Checking version", 0, 0, 0));
-            var first = await ReadTextAsync(bundledManifestUri, ct);
-            var original = Parse(first);
+            var bundledJson = await ReadTextAsync(bundledManifestUri, ct);
+            var original = Parse(bundledJson);
             HotPatchLog.Info($"bundled_manifest platform={original.platform} build={original.playerBuildId} version={original.version}");
             ValidateBundledManifest(original, assemblyName, platform, sceneName);
             // The cache folder is keyed by the hash of the player build id, so a new app build
