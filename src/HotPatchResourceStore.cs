@@ -116,7 +116,7 @@ namespace HotPatch
             // file restored from the bundle with the same content; only the rest count toward
             // transfer bytes.
             changed = changed.Where(r => !IsVerified(Path.Combine(root, r.RelativePath), r)).ToArray();
-            var total = changed.Sum(r => (long)r.size);
+            var total = changed.Sum(r => r.size);
             long completed = 0;
             HotPatchLog.Info($"version_compare local={local.version} remote={remote.version} changedFiles={changed.Length} transferBytes={total}");
             foreach (var resource in changed)
@@ -130,7 +130,7 @@ namespace HotPatch
                 // Overall progress spans 0.2 to 0.8 by bytes; for example, with 300 of 1000 total
                 // bytes done it reports 0.2 + 0.6 * 0.3 = 0.38. Math.Max keeps a zero total from
                 // dividing by zero.
-                await DownloadFileAsync(source, Path.Combine(root, resource.RelativePath), resource, bytes => progress?.Invoke(new HotPatchProgress(bundled != null ? "Repairing local resources" : "Downloading updates", 0.2f + 0.6f * (float)(((double)completed + (double)bytes) / Math.Max(1L, total)), (ulong)completed + bytes, total)), ct);
+                await DownloadFileAsync(source, Path.Combine(root, resource.RelativePath), resource, bytes => progress?.Invoke(new HotPatchProgress(bundled != null ? "Repairing local resources" : "Downloading updates", 0.2f + 0.6f * (float)(((double)completed + bytes) / Math.Max(1L, total)), (ulong)completed + bytes, total)), ct);
                 completed += resource.size;
             }
 
@@ -234,8 +234,7 @@ namespace HotPatch
             HotPatchLog.Info($"manifest_request url={HotPatchLog.SafeUrl(uri)}");
             try
             {
-                var request = UnityWebRequest.Get(uri.AbsoluteUri);
-                using (request)
+                using (var request = UnityWebRequest.Get(uri.AbsoluteUri))
                 {
                     request.timeout = 30;
                     if (noCache) request.SetRequestHeader("Cache-Control", "no-cache, no-store");
@@ -277,8 +276,7 @@ namespace HotPatch
             try
             {
                 var nextProgressMs = 1000L;
-                var request = UnityWebRequest.Get(uri.AbsoluteUri);
-                using (request)
+                using (var request = UnityWebRequest.Get(uri.AbsoluteUri))
                 {
                     request.timeout = 30;
                     request.downloadHandler.Dispose();
