@@ -17,9 +17,9 @@ namespace HotPatch
         /// </summary>
         public static AppSettings Load() => JsonUtility.FromJson<AppSettings>(File.ReadAllText(Path.Combine(Application.streamingAssetsPath, "appsettings.json"))) ?? new AppSettings();
 
-        public static string RequireGameSceneName()
+        public static string RequireGameSceneName(AppSettings settings = null)
         {
-            var name = Load().gameSceneName;
+            var name = (settings ?? Load()).gameSceneName;
             if (string.IsNullOrWhiteSpace(name)) throw new InvalidOperationException("Configure the gameSceneName in AppSettings.");
             return name;
         }

@@ -24,7 +24,7 @@ namespace HotPatch
             var cacheDirectory = Path.Combine(Application.persistentDataPath, "HotPatch");
             var platform = Application.platform.ToString();
             var bundled = HotPatchResourceStore.StreamingManifestUri();
-            var sceneName = AppSettings.RequireGameSceneName();
+            var sceneName = AppSettings.RequireGameSceneName(settings);
             var local = settings.localTest
                 ? await HotPatchResourceStore.LoadBundledAsync(bundled, cacheDirectory, settings.assemblyName, platform, progress, ct, sceneName)
                 : await HotPatchResourceStore.SynchronizeAsync(bundled, HotPatchResourceStore.RemoteManifestUri(settings.downloadUrl), cacheDirectory, settings.assemblyName, platform, progress, ct, sceneName);
